@@ -112,7 +112,7 @@ namespace PeldeBex.Heimdall
                     {
                         Tag = c.Tag,
                         Count = c.Count,
-                        Group = c.Count == 1 ? TagGroup.Unpaired : TagGroup.Paired,
+                        Group = c.Count == 1 ? TagGroup.Waiting : TagGroup.Paired,
                         OverPaired = c.Count > 2,
                         HasPlace = c.Count == 1 && c.HasPlace,
                         Distance = c.Distance,
@@ -123,7 +123,7 @@ namespace PeldeBex.Heimdall
                     row.Where = row.HasPlace ? Compass(row.Bearing) + ", " + DistanceText(row.Distance) : "";
                     // With showPaired off, paired rows are dropped outright; unpaired ones are
                     // always kept.
-                    if (row.Group == TagGroup.Unpaired) { unpaired.Add(row); }
+                    if (row.Group == TagGroup.Waiting) { unpaired.Add(row); }
                     else if (showPaired) { paired.Add(row); }
                 }
             }
@@ -135,7 +135,7 @@ namespace PeldeBex.Heimdall
                 int c = string.Compare(a.Tag, b.Tag, StringComparison.OrdinalIgnoreCase);
                 return c != 0 ? c : string.CompareOrdinal(a.Tag, b.Tag);
             };
-            if (sort == SortOrder.ByDistance)
+            if (sort == SortOrder.Nearest)
             {
                 // Without a direction we do not know how far a portal is, and a tag with nothing under
                 // it must not sort as though it were next door, so those go after everything we can

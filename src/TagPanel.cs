@@ -369,7 +369,7 @@ namespace PeldeBex.Heimdall
                     Row head = RowAt(shown++);
                     head.Value = null;
                     head.Button.interactable = false;
-                    head.Tag.text = r.Group == TagGroup.Unpaired ? "Waiting for a partner" : "Paired";
+                    head.Tag.text = r.Group == TagGroup.Waiting ? "Waiting for a partner" : "Paired";
                     // Colour and size are set on every draw because an object that was a tag row
                     // last time may be a header now, and the reverse.
                     head.Tag.color = GroupColor;
@@ -383,7 +383,7 @@ namespace PeldeBex.Heimdall
                 row.Button.interactable = true;
                 // The count is shown only when more than two portals hold the tag.
                 row.Tag.text = Plain(r.Tag) + (r.OverPaired ? "  <size=13>(" + r.Count + " portals, only two pair)</size>" : "");
-                row.Tag.color = r.Group == TagGroup.Unpaired ? TagColor : PairedColor;
+                row.Tag.color = r.Group == TagGroup.Waiting ? TagColor : PairedColor;
                 row.Tag.fontSize = 17f;
                 row.Where.text = r.Where;
                 Lay(row, y, inner);
