@@ -113,6 +113,10 @@ namespace Heimdall.Tests
             Run(1.1f);
             GameWorld.Connect(6, new ZRpc(), Vector3.zero);
             ZRoutedRpc.instance.HandIn(5, Rpc(Names.ListRpc), Package(new byte[] { 1, 0, 9 }));
+            Run(1.1f);
+            var overlong = new ZPackage();
+            overlong.Write(100);
+            ZRoutedRpc.instance.HandIn(5, Rpc(Names.ListRpc), overlong);
             ZRoutedRpc.instance.HandIn(6, Rpc(Names.ListRpc), request);
             Assert.Equal(2, Answers().Count);
         }
@@ -132,6 +136,13 @@ namespace Heimdall.Tests
             ZRoutedRpc.instance.HandIn(GameWorld.ServerUid, Rpc(Names.AnswerRpc), Package(Wire.EncodeAnswer(answer)));
             Run(0.3f);
             Assert.Equal(new[] { "Waiting for a partner", "Mead | north-east, 50 m" }, Rows());
+
+            // Reopened within a second, the answer is reused and nothing is asked.
+            TextInput.instance.OnEnter();
+            var asked = ZRoutedRpc.instance.Sent.Count;
+            GameWorld.Portals[0].Interact();
+            Run(0.3f);
+            Assert.Equal((asked, 2), (ZRoutedRpc.instance.Sent.Count, Rows().Length));
         }
 
         [Fact]
