@@ -38,7 +38,7 @@ namespace Heimdall.Tests
             var output = run.StandardOutput.ReadToEnd();
             run.WaitForExit();
             Assert.All(expected, e => Assert.Contains(e, output));
-            Assert.Equal(flag + cfg == "" ? 1 : 0, output.Split('\n').Count(l => l.Contains("Mead | north-east")));
+            Assert.Equal(cfg == "" ? 1 : 0, output.Split('\n').Count(l => l.Contains(" loaded")));
         }
 
         [Fact]
@@ -263,6 +263,12 @@ namespace Heimdall.Tests
             Plugin.Cfg.DebugLogging.Value = true;
             try { Assert.Contains("second", Host.Console(() => Log.Debug("second"))); }
             finally { Plugin.Cfg.DebugLogging.Value = false; }
+        }
+
+        [Fact]
+        public void TheModsRpcNamesAndHarmonyIdsAreDistinct()
+        {
+            Assert.Equal(4, Names.All(new ModInfo("com.garletor.peldebex.heimdall", "PeldeBex Heimdall", "1.0.0")).Distinct().Count());
         }
 
         public static class Target
