@@ -47,12 +47,13 @@ namespace PeldeBex.Core
             _checkAt = now + 1f;
             var values = new StringBuilder();
             foreach (var e in _entries) { values.Append(e.Key).Append('=').Append(e.Local).Append('\n'); }
-            if (values.ToString() == _sent)
+            var text = values.ToString();
+            if (text == _sent)
             {
                 return;
             }
 
-            _sent = values.ToString();
+            _sent = text;
             foreach (var rpc in VersionHandshake.ValidatedPeers) { SendTo(rpc); }
         }
 

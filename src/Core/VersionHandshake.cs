@@ -42,6 +42,7 @@ namespace PeldeBex.Core
             catch (Exception) { version = null; }
 
             var znet = ZNet.instance;
+            var server = znet != null ? znet.GetServerPeer() : null;
             if (znet == null || version != _mod.Version)
             {
                 Log.Warning("A peer runs " + _mod.Name + " " + (version ?? "(unreadable)") + ", not " + _mod.Version + "; it stays unvalidated.");
@@ -54,7 +55,7 @@ namespace PeldeBex.Core
                 _synced.SendTo(rpc);
                 Log.Debug("Validated a client running " + _mod.Name + " " + version + ".");
             }
-            else if (znet.GetServerPeer() != null && znet.GetServerPeer().m_rpc == rpc)
+            else if (server != null && server.m_rpc == rpc)
             {
                 Validated.Add(rpc);
                 ConnectedToValidatedServer = true;
