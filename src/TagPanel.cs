@@ -140,6 +140,8 @@ namespace PeldeBex.Heimdall
             }
             // Resetting the frame count makes the next opening wait for a stable place again.
             _sameFrames = 0;
+            // The gamepad's highlight is cleared with the selection, so a reopened list shows none.
+            if (_selected >= 0 && _selected < _rows.Count) { _rows[_selected].Back.color = new Color(0f, 0f, 0f, 0f); }
             _selected = -1;
             ScreenRectOfPanel = Rect.zero;
             // The list is deactivated, not only made transparent, as the class remarks require.
@@ -298,7 +300,9 @@ namespace PeldeBex.Heimdall
             Button button = go.AddComponent<Button>();
             button.targetGraphic = back;
             ColorBlock colors = button.colors;
-            colors.normalColor = new Color(1f, 1f, 1f, 0f);
+            // The tint multiplies the image's colour, so the normal one is white and the gamepad's
+            // highlight, set on the image, shows.
+            colors.normalColor = new Color(1f, 1f, 1f, 1f);
             colors.highlightedColor = Highlight;
             colors.selectedColor = new Color(1f, 1f, 1f, 0f);
             colors.pressedColor = new Color(1f, 0.8f, 0.4f, 0.40f);
