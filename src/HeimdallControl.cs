@@ -138,7 +138,7 @@ namespace PeldeBex.Heimdall
                 // The _waiting check keeps the fallback from replacing an answer that arrived
                 // while SendRequest ran. A false return falls back at once instead of after the
                 // timeout.
-                if (!Net.SendRequest(visited != null ? visited.Ids() : new System.Collections.Generic.List<PortalId>()) && _waiting)
+                if (!Net.SendRequest(visited != null ? visited.Ids() : new List<PortalId>()) && _waiting)
                 {
                     _waiting = false;
                     ShowVisited();
@@ -288,9 +288,9 @@ namespace PeldeBex.Heimdall
             }
 
             var zdo = portal.m_nview.GetZDO();
-            // Squared distance against 10 × 10 = 100, avoiding a square root.
+            // Squared distance against NearRadius squared, avoiding a square root.
             if (zdo == null ||
-                (zdo.GetPosition() - player.transform.position).sqrMagnitude > 10f * 10f)
+                (zdo.GetPosition() - player.transform.position).sqrMagnitude > NearRadius * NearRadius)
             {
                 return;
             }
@@ -300,10 +300,10 @@ namespace PeldeBex.Heimdall
             var other = zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
             if (!other.IsNone())
             {
-                var zd = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(other) : null;
-                if (zd != null)
+                var otherZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(other) : null;
+                if (otherZdo != null)
                 {
-                    Notice(zd);
+                    Notice(otherZdo);
                 }
             }
         }
