@@ -124,7 +124,7 @@ namespace PeldeBex.Heimdall
             catch (Exception e)
             {
                 // The list is dropped rather than left half-built; the prompt itself is not touched.
-                PeldeBex.Core.Log.Warning("The tag list could not be drawn; the prompt works as before. " + e.Message);
+                Log.Warning("The tag list could not be drawn; the prompt works as before. " + e.Message);
                 Destroy();
                 HeimdallControl.Close();
             }
@@ -218,7 +218,7 @@ namespace PeldeBex.Heimdall
             _content.pivot = new Vector2(0f, 1f);
             _content.anchoredPosition = Vector2.zero;
             // The height is zero until Draw sets it from the rows.
-            _content.sizeDelta = new Vector2(0f, 0f);
+            _content.sizeDelta = Vector2.zero;
 
             // The ScrollRect sits on the root, so the wheel scrolls from anywhere over the list,
             // header included.
@@ -234,7 +234,7 @@ namespace PeldeBex.Heimdall
             // The rows are drawn on the same tick that built the objects.
             _drawnVersion = -1;
             _root.gameObject.SetActive(false);
-            PeldeBex.Core.Log.Debug("Tag list built.");
+            Log.Debug("Tag list built.");
         }
 
         private static Image FrameImage(TextInput input)
@@ -321,7 +321,7 @@ namespace PeldeBex.Heimdall
             button.onClick.AddListener(() =>
             {
                 try { if (!string.IsNullOrEmpty(row.Value)) { HeimdallControl.Pick(row.Value); } }
-                catch (Exception e) { PeldeBex.Core.Log.Warning("Picking a tag failed; type it instead. " + e.Message); }
+                catch (Exception e) { Log.Warning("Picking a tag failed; type it instead. " + e.Message); }
             });
 
             return row;
