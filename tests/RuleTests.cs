@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Heimdall.Tests
 {
-    /// <summary>The rules the jobs rest on: the list's, the panel's place, the rate, the message format and the visited file.</summary>
+    /// <summary>The rules the plug-in rests on: the list's, the panel's place, the rate, the message format and the visited file.</summary>
     public class RuleTests
     {
         [Fact]

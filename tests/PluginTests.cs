@@ -12,8 +12,8 @@ using static Heimdall.Tests.Host;
 
 namespace Heimdall.Tests
 {
-    /// <summary>The jobs, through the plug-in as BepInEx loads it and the game's stand-in.</summary>
-    public class JobTests
+    /// <summary>What the plug-in does, loaded as BepInEx loads it, in the game's stand-in.</summary>
+    public class PluginTests
     {
         private static readonly string[] Everything =
         {
@@ -221,8 +221,10 @@ namespace Heimdall.Tests
         [Fact]
         public void AClientsShareAllTagsFollowsItsServer()
         {
-            // The server sends its value on validation, and again when it changes.
+            // The server sends its value on validation, and again when it changes. The first
+            // second lets its check see the value this world starts with, not the last test's.
             Start(server: true);
+            Run(1.1f);
             var sent = new List<ZPackage>();
             var client = SameVersion();
             client.Register<ZPackage>(Plugin.Synced.RpcName, (_, pkg) => sent.Add(pkg));
